@@ -229,6 +229,9 @@ public class Driver: System.ComponentModel.Component
 		}
 	}
 
+	/// <summary>
+	/// The exception that callers show: errMsg names the failed call and its error code.
+	/// </summary>
 	private static DriverException Error(string call, int error)
 	{
 		DriverException de = new DriverException();
@@ -236,6 +239,9 @@ public class Driver: System.ComponentModel.Component
 		return de;
 	}
 
+	/// <summary>
+	/// The device setup class GUID of the kind's class name.
+	/// </summary>
 	private static Guid ClassGuid(DriverType type)
 	{
 		Guid[] guids = new Guid[1];
