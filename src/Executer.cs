@@ -115,6 +115,7 @@ namespace BribeRen {
 			this.MaximizeBox = false;
 			this.Name = "Executer";
 			this.Shown += new System.EventHandler(this.Executer_Shown);
+			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Executer_FormClosing);
 			this.ResumeLayout(false);
 			this.PerformLayout();
 
@@ -310,10 +311,12 @@ namespace BribeRen {
 		/// <summary>
 		/// Runs on the UI thread. Setting DialogResult to Cancel closes the modal dialog, and Form1
 		/// then re-checks the driver state.
+		/// The worker stops right after this, so the run counts as completed and the dialog may close.
 		/// </summary>
 		private void PrintMessage( string msg , bool isCancelled)
 		{
 			if (isCancelling && isCancelled ){
+				this.isCompleted = true;
 				this.textBox1.AppendText( "\tCancelled" + Environment.NewLine );
 				this.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			}else
@@ -387,6 +390,18 @@ namespace BribeRen {
 				this.textBox1.AppendText( ""   + Environment.NewLine);
 				this.textBox1.AppendText( "Cancelling..." + Environment.NewLine );
 				isCancelling = true;
+			}
+		}
+
+		/// <summary>
+		/// Closing the window before the run is completed cancels it as button1 does, and the
+		/// dialog closes once the worker has stopped, so the worker never invokes on a closed form.
+		/// </summary>
+		private void Executer_FormClosing(object sender, FormClosingEventArgs e) {
+			if( ! isCompleted ){
+				e.Cancel = true;
+				if( ! isCancelling )
+					button1_Click(sender, e);
 			}
 		}
 

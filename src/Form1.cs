@@ -128,6 +128,7 @@ namespace  BribeRen {
 
 					Environment.Exit (0);
 			} else {
+				ex.Dispose();
 				 if ( IsDriversInstalled() ) {
 					button2.Enabled = true;
 				 } else {
@@ -145,6 +146,7 @@ namespace  BribeRen {
 
 					Environment.Exit (0);
 			  } else {
+				  ex.Dispose();
 				  if ( IsDriversInstalled() ) {
 					button2.Enabled = true;
 				 } else {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BribeRen {
@@ -65,6 +66,27 @@ namespace BribeRen {
 			Assert.True(start.Join(60000), "The progress dialog did not close by itself.");
 			Assert.Equal(0, exitCode);
 			Assert.True(driver.IsDriverInstalled(Driver.DriverType.DriverTypeMouseFilter));
+		}
+
+		[Fact]
+		public void ClosingTheProgressDialogWhileRunningCancelsIt()
+		{
+			DialogResult result = DialogResult.None;
+			string text = null;
+			Thread show = new Thread(() => {
+				using (Executer ex = new Executer(true, false))
+				{
+					ex.Shown += (sender, e) => ex.Close();
+					result = ex.ShowDialog();
+					text = ex.Controls["textBox1"].Text;
+				}
+			});
+			show.IsBackground = true;
+			show.Start();
+			Assert.True(show.Join(60000), "The progress dialog did not close.");
+			Assert.Equal(DialogResult.Cancel, result);
+			Assert.EndsWith("\tCancelled" + Environment.NewLine, text);
+			Assert.False(driver.IsDevicesExist(Driver.DriverType.DriverTypeDigitizerMouse));
 		}
 
 		[Fact]
