@@ -48,7 +48,7 @@ namespace BribeRen {
 		private System.Windows.Forms.Button button1;
 
 		private delegate void PrintMessageCb(string msg, bool isCancelled);
-		private delegate void ResultCb(bool isSucccess);
+		private delegate void ResultCb(bool isSuccess);
 
 		private PrintMessageCb printMessage;
 		private ResultCb result;
@@ -326,7 +326,7 @@ namespace BribeRen {
 		/// <summary>
 		/// Marks the run finished, so button1 now acts as OK rather than cancel.
 		/// </summary>
-		private void Result( bool isSucccess)
+		private void Result( bool isSuccess)
 		{
 			this.progressBar1.Style = ProgressBarStyle.Blocks;
 			this.isCompleted = true;
