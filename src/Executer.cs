@@ -332,9 +332,9 @@ namespace BribeRen {
 			this.isCompleted = true;
 			this.button1.Visible = true;
 
-			// Silent mode: the click is posted rather than made directly, so it is handled from
-			// the message queue after Result returns, and the dialog closes with OK.
-			if(boolArg)		//Silent Mode
+			// Started from the command line: the click is posted rather than made directly, so it is
+			// handled from the message queue after Result returns, and the dialog closes with OK.
+			if(boolArg)		//Started from the command line
 				PostMessage( button1.Handle ,BM_CLICK ,UIntPtr.Zero ,IntPtr.Zero );
 		}
 
